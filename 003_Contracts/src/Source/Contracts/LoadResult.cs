@@ -1,0 +1,11 @@
+namespace Elretra.Pcmover.LoadContracts
+{
+    public enum LoadResult
+    {
+        Success,
+        BadState,
+        LaunchError,
+        InvalidUri,
+        UnexpectedError
+    }
+}

@@ -1,0 +1,10 @@
+namespace Elretra.Pcmover.LoadContracts
+{
+    public enum LoadState
+    {
+        Unloading,
+        Unloaded,
+        Loading,
+        Loaded
+    }
+}
