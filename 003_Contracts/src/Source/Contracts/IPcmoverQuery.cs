@@ -1,0 +1,13 @@
+using System;
+using System.ServiceModel;
+using Elretra.Pcmover.LoadContracts;
+
+namespace Elretra.Pcmover.Contracts
+{
+    [ServiceContract(Namespace = ContractConstants.Namespace)]
+    public interface IPcmoverQuery
+    {
+        [OperationContract]
+        Version GetVersion();
+    }
+}
