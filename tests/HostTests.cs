@@ -13,18 +13,12 @@ public class HostTests
 {
     static readonly string Bin = DownloadManagerTests.Bin;
     static readonly string Log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Elretra", "PCmover", "ProcessAssembly.log");
+    static readonly string ExternalHost = Path.Combine(Bin, "Elretra.Pcmover.Hosts.ExternalProcess.exe");
 
-    static int RunExternalHost(params string[] args)
+    static int RunExternalHostInThisProcess(params string[] args)
     {
-        var domain = AppDomain.CreateDomain("ExternalProcess", null, new AppDomainSetup { ApplicationBase = Bin });
-        try
-        {
-            return domain.ExecuteAssembly(Path.Combine(Bin, "Elretra.Pcmover.Hosts.ExternalProcess.exe"), args);
-        }
-        finally
-        {
-            AppDomain.Unload(domain);
-        }
+        // not unloaded: Mono now and then crashes unloading a domain whose WCF threads still run
+        return AppDomain.CreateDomain("ExternalProcess", null, new AppDomainSetup { ApplicationBase = Bin }).ExecuteAssembly(ExternalHost, args);
     }
 
     static IPcmoverMonitor Monitor()
@@ -32,17 +26,33 @@ public class HostTests
         return PcmoverManagerTests.Channel<IPcmoverMonitor>(new PcmoverEndpoint());
     }
 
+    static Version WaitForPcmoverService()
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            try
+            {
+                return PcmoverManagerTests.Channel<IPcmoverQuery>(new PcmoverEndpoint()).GetVersion();
+            }
+            catch (EndpointNotFoundException)
+            {
+                Thread.Sleep(200);
+            }
+        }
+        return null;
+    }
+
     [Fact]
-    public async Task ExternalHostImpersonatesTheCallerAndEndsAfterExit()
+    public void ExternalHostImpersonatesTheCallerAndEndsAfterExit()
     {
         File.Delete(Log);
-        using (var notify = new EventWaitHandle(false, EventResetMode.ManualReset, "PcmoverTestsNotify"))
+        using (var host = Process.Start("mono", ExternalHost + " " + Bin + " \"\" \"\" " + Process.GetCurrentProcess().Id + " 65534"))
         {
-            var host = Task.Run(() => RunExternalHost(Bin, "", "PcmoverTestsNotify", Process.GetCurrentProcess().Id.ToString(), "65534"));
-            Assert.True(notify.WaitOne(TimeSpan.FromMinutes(1)));
+            Assert.NotNull(WaitForPcmoverService());
             Assert.NotNull(DownloadManagerTests.Client().GetVersion());
             PcmoverManagerTests.Channel<IPcmoverControl>(new PcmoverEndpoint()).Exit();
-            Assert.Equal(0, await host);
+            Assert.True(host.WaitForExit(30000));
+            Assert.Equal(0, host.ExitCode);
         }
         string log = File.ReadAllText(Log);
         Assert.Contains("Caller identity: nobody", log);
@@ -55,7 +65,7 @@ public class HostTests
         using (var stop = new EventWaitHandle(false, EventResetMode.ManualReset, "PcmoverTestsStop"))
         using (var notify = new EventWaitHandle(false, EventResetMode.ManualReset, "PcmoverTestsNotify"))
         {
-            var host = Task.Run(() => RunExternalHost(Bin, "PcmoverTestsStop", "PcmoverTestsNotify"));
+            var host = Task.Run(() => RunExternalHostInThisProcess(Bin, "PcmoverTestsStop", "PcmoverTestsNotify"));
             Assert.True(notify.WaitOne(TimeSpan.FromMinutes(1)));
             Assert.Equal(LoadState.Loaded, Monitor().GetState());
             stop.Set();
@@ -69,7 +79,11 @@ public class HostTests
     public void ExternalHostEndsWithOneWithoutTheManagers()
     {
         File.Delete(Log);
-        Assert.Equal(1, RunExternalHost(Path.GetTempPath()));
+        using (var host = Process.Start("mono", ExternalHost + " " + Path.GetTempPath()))
+        {
+            host.WaitForExit();
+            Assert.Equal(1, host.ExitCode);
+        }
         Assert.Contains("Error starting service", File.ReadAllText(Log));
     }
 
@@ -80,19 +94,7 @@ public class HostTests
         File.Delete(lockFile);
         using (var service = Process.Start("mono-service", "--no-daemon -l:" + lockFile + " -d:" + Bin + " PcmoverService.exe"))
         {
-            Version version = null;
-            for (int i = 0; i < 100 && version == null; i++)
-            {
-                try
-                {
-                    version = PcmoverManagerTests.Channel<IPcmoverQuery>(new PcmoverEndpoint()).GetVersion();
-                }
-                catch (EndpointNotFoundException)
-                {
-                    Thread.Sleep(200);
-                }
-            }
-            Assert.NotNull(version);
+            Assert.NotNull(WaitForPcmoverService());
             Assert.Equal(LoadState.Loaded, Monitor().GetState());
             Assert.NotNull(DownloadManagerTests.Client().GetVersion());
 

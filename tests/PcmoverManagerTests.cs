@@ -28,7 +28,7 @@ public class PcmoverManagerTests
             Assert.Equal(typeof(PcmoverManager).Assembly.GetName().Version, Channel<IPcmoverQuery>(endpoint).GetVersion());
             Assert.Equal(LoadState.Loaded, monitor.GetState());
             Channel<IPcmoverControl>(endpoint).Exit();
-            Assert.True(manager.ExitEvent.WaitOne(0));
+            Assert.True(manager.ExitEvent.WaitOne(10000));
             Assert.Equal(LoadState.Unloading, monitor.GetState());
         }
         finally

@@ -7,9 +7,9 @@ namespace Elretra.Pcmover.Contracts
     public interface IPcmoverControl
     {
         /// <summary>
-        /// Unloads Pcmover and ends the process that hosts it
+        /// Unloads Pcmover and ends the process that hosts it; one way, so the reply does not race the end of the process
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void Exit();
     }
 }
