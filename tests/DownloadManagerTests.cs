@@ -25,7 +25,7 @@ public class DownloadManagerTests
 
     static string WriteDataFile(params DownloadPackage[] packages)
     {
-        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string folder = Path.Combine(Bin, Path.GetRandomFileName());
         Directory.CreateDirectory(folder);
         string dataFile = Path.Combine(folder, "packages.xml");
         using (var stream = File.Create(dataFile))
@@ -59,6 +59,10 @@ public class DownloadManagerTests
         {
             var client = Client();
             Assert.Equal(typeof(DownloadManager).Assembly.GetName().Version, client.GetVersion());
+            string outside = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.Copy(dataFile, outside);
+            Assert.Throws<FaultException>(() => client.SetDataFile(outside));
+            Assert.Empty(client.GetDownloadPackages());
             client.SetDataFile(dataFile);
             Assert.Equal(new[] { DownloadStatus.NotStarted, DownloadStatus.NotStarted }, client.GetDownloadPackages().Select(p => p.Status).ToArray());
 

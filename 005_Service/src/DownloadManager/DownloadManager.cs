@@ -49,6 +49,12 @@ namespace Elretra.Download.Service
 
         public void SetDataFile(string DataFile)
         {
+            // the data file chooses the installers that run with the service's rights, so it must lie in the service's own folder
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            if (!Path.GetFullPath(DataFile).StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new FaultException(DataFile + " is not in " + folder);
+            }
             using (var stream = File.OpenRead(DataFile))
             {
                 _packages = (ObservableCollection<DownloadPackage>)new DataContractSerializer(typeof(ObservableCollection<DownloadPackage>)).ReadObject(stream);
