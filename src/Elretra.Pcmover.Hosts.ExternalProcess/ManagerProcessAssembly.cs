@@ -133,12 +133,12 @@ namespace Elretra.Pcmover.Hosts.ExternalProcess
 
 			AssemblyName assemblyName = new AssemblyName(args.Name);
 
-			string pathTofLocalAssembly = Path.Combine(_pcmoverFolder, assemblyName.Name + ".dll");
+			string pathOfLocalAssembly = Path.Combine(_pcmoverFolder, assemblyName.Name + ".dll");
 
 			try
 			{
 				// try to load the assembly from the directory.
-				return Assembly.LoadFrom(pathTofLocalAssembly);
+				return Assembly.LoadFrom(pathOfLocalAssembly);
 			}
 			catch (Exception)
 			{
@@ -154,7 +154,7 @@ namespace Elretra.Pcmover.Hosts.ExternalProcess
 			{
 				try
 				{
-					return Assembly.LoadFrom(pathTofLocalAssembly);
+					return Assembly.LoadFrom(pathOfLocalAssembly);
 				}
 				catch (Exception)
 				{
