@@ -37,7 +37,7 @@ namespace Elretra.Download.Proxies
             return Channel.GetVersion();
         }
         /// <summary>
-        /// Called to performed the pending reboot.
+        /// Called to perform the pending reboot.
         /// </summary>
         public void PerformPendingReboot()
         {
@@ -91,7 +91,7 @@ namespace Elretra.Download.Proxies
         }
 
         /// <summary>
-        /// Returns true if queie will run after reboot
+        /// Returns true if queue will run after reboot
         /// </summary>
         /// <returns></returns>
         public bool WillRunAfterReboot()
